@@ -56,9 +56,9 @@ public class LoadServerOptions : MonoBehaviour
                     break;
                 case "PM_SMARTCAM_PORT":
                     int port = PlayerPrefs.GetInt(dataKey);
-                    if (port == 262144)
+                    if (port == 0)
                     {
-                        port = 262144;
+                        port = 27000;
                     }
                     PortInput.SetTextWithoutNotify(port.ToString());
                     PortSave.onClick.Invoke();

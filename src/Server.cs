@@ -37,9 +37,9 @@ public class Server : MonoBehaviour
     /*/
     private void Start()
     {
-        if (PlayerPrefs.HasKey("SmartCam_Port"))
+        if (PlayerPrefs.HasKey("PM_SMARTCAM_PORT"))
         {
-            Port = PlayerPrefs.GetInt("SmartCam_Port");
+            Port = PlayerPrefs.GetInt("PM_SMARTCAM_PORT");
         }
         Application.runInBackground = true;
         Image.enabled = false;
