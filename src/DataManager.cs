@@ -7,7 +7,7 @@ public class DataManager : MonoBehaviour
     public CanvasRenderer BrightnessPanel;
 
     private string _prefix = "SmartCam_";
-    private string[] _saveData = { "ip", "port", "res", "frameRate", "cam", "jpg" };
+    private string[] _saveData = { "ip", "port", "cam", "res", "frameRate", "jpg" };
     private Dictionary<string, string> _loadData = new Dictionary<string, string>();
 
     public static DataManager Instance;

@@ -54,6 +54,7 @@ public class Server : MonoBehaviour
     {
         ThreadStart ts = new ThreadStart(StartStream);
         _thread?.Abort();
+        _thread?.Join();
         _thread = new Thread(ts);
         _thread.Start();
     }

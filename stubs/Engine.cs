@@ -418,7 +418,7 @@ namespace UnityEngine
         public bool didUpdateThisFrame => isPlaying;
         public bool videoVerticallyMirrored => false;
         public int videoRotationAngle => 0;
-        public override string ToString() => deviceName + " " + base.ToString();
+        public override string ToString() => deviceName + " " + base.ToString() + " at " + requestedFPS + " fps";
         public void Stop() => isPlaying = false;
 
         public void Play()
