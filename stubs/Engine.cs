@@ -184,7 +184,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t = 0f) => Player.destroyAt[(GameObject)obj] = Player.time + t;
 
         public static T FindObjectOfType<T>() where T : Object =>
-            Player.components.OfType<T>().FirstOrDefault(c => (c as Component)?.gameObject.activeInHierarchy ?? true);
+            Player.components.Where(c => c.gameObject.activeInHierarchy).OfType<T>().FirstOrDefault();
     }
 
     public class GameObject : Object
@@ -492,7 +492,7 @@ namespace UnityEngine
             Call("OnDestroy", components, false);
         }
 
-        /// <summary>Calls the method on each component that has it; with activeOnly, only on enabled ones of active objects.</summary>
+        /// <summary>Calls the method on each component that has it; with activeOnly, only on running ones.</summary>
         static void Call(string method, IEnumerable<Component> on, bool activeOnly, params object[] args)
         {
             foreach (var component in on)
