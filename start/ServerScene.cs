@@ -68,20 +68,19 @@ public static class ServerScene
         var row = Row(panel, name + "Row", type);
         var yes = New<Image>(name + "Yes", row);
         var no = New<Image>(name + "No", row);
-        var yesButton = yes.gameObject.AddComponent<Button>();
-        var noButton = no.gameObject.AddComponent<Button>();
-        yesButton.onClick.AddListener(() =>
+        return (Choice(row, 1, yes, no), Choice(row, 0, no, yes));
+    }
+
+    /// <summary>The button on the chosen image: saves the input, colours it active and the other inactive.</summary>
+    static Button Choice(InputOptionButton row, int input, Image chosen, Image other)
+    {
+        var button = chosen.gameObject.AddComponent<Button>();
+        button.onClick.AddListener(() =>
         {
-            row.SaveInputBool(1);
-            row.ChangeColorActive(yes);
-            row.ChangeColorInActive(no);
+            row.SaveInputBool(input);
+            row.ChangeColorActive(chosen);
+            row.ChangeColorInActive(other);
         });
-        noButton.onClick.AddListener(() =>
-        {
-            row.SaveInputBool(0);
-            row.ChangeColorActive(no);
-            row.ChangeColorInActive(yes);
-        });
-        return (yesButton, noButton);
+        return button;
     }
 }
