@@ -131,8 +131,8 @@ public class Client : MonoBehaviour
             if (option.text == res)
             {
                 var split = res.Split('x');
-                _height = int.Parse(split[0]); //package size of the texture - source resolution
-                _width = int.Parse(split[1]);
+                _width = int.Parse(split[0]); //package size of the texture - source resolution
+                _height = int.Parse(split[1]);
                 _resDropDown.SetValueWithoutNotify(i);
             }
             i++;
@@ -146,7 +146,7 @@ public class Client : MonoBehaviour
         var dropDown = _resDropDown;
         dropDown.options.Clear();
         List<Vector2Int> remainingResolutions = new List<Vector2Int>();
-        var cam = _devices[_curCam];
+        var cam = _devices.Count > _curCam ? _devices[_curCam] : _devices[0];
         foreach (var res in cam.availableResolutions)
         {
             if (res.width >= MinResolution.x && res.height >= MinResolution.y

@@ -71,12 +71,15 @@ public class Server : MonoBehaviour
             {
                 TcpClient cl = _listener.AcceptTcpClient();
                 _stream = cl.GetStream();
-                if (!_clients.Contains(cl))
+                lock (_clients)
                 {
-                    _clients.Add(cl);
+                    if (!_clients.Contains(cl))
+                    {
+                        _clients.Add(cl);
+                    }
                 }
                 NetworkStream stream = _stream;
-                Thread t = new Thread(() => { WorkerStart(stream); });
+                Thread t = new Thread(() => { WorkerStart(stream); lock (_clients) _clients.Remove(cl); });
                 t.Start();
             }
 
@@ -93,7 +96,7 @@ public class Server : MonoBehaviour
     {
         try
         {
-            _streams.Add(stream);
+            lock (_streams) _streams.Add(stream);
             int byteCheck = stream.ReadByte();
             if (byteCheck == 2)
             {
@@ -106,9 +109,12 @@ public class Server : MonoBehaviour
         }
         finally
         {
-            if (_streams.Contains(stream))
+            lock (_streams)
             {
-                _streams.Remove(stream);
+                if (_streams.Contains(stream))
+                {
+                    _streams.Remove(stream);
+                }
             }
             stream.Close();
         }
@@ -150,23 +156,29 @@ public class Server : MonoBehaviour
                 received.Write(chunk, 0, bytesRead);
                 totalBytesRead += bytesRead;
             }
-            _texBytes.Add(received.ToArray());
+            lock (_texBytes) _texBytes.Add(received.ToArray());
         }
     }
 
     public void StopServer()
     {
-        foreach (var stream in _streams)
+        lock (_streams)
         {
-            stream.Close();
+            foreach (var stream in _streams)
+            {
+                stream.Close();
+            }
         }
-        foreach (var client in _clients)
+        lock (_clients)
         {
-            client.Close();
+            foreach (var client in _clients)
+            {
+                client.Close();
+            }
         }
 
         _listenerActive = false;
-        _listener.Stop();
+        _listener?.Stop();
     }
 
     public Vector2Int GetTextureResolution()
@@ -186,24 +198,30 @@ public class Server : MonoBehaviour
     
     private void Update()
     {
-        if (_texBytes.Count > 0)
+        lock (_texBytes)
         {
-            Image.enabled = true;
-            ImageConversion.LoadImage(_tex, _texBytes.First());
-            Image.texture = _tex;
-            _texBytes.Remove(_texBytes.First());
-        }
-        else if(!_listenerActive)
-        {
-            Image.enabled = false;
+            if (_texBytes.Count > 0)
+            {
+                Image.enabled = true;
+                ImageConversion.LoadImage(_tex, _texBytes.First());
+                Image.texture = _tex;
+                _texBytes.Remove(_texBytes.First());
+            }
+            else if(!_listenerActive)
+            {
+                Image.enabled = false;
+            }
         }
     }
 
     private void LateUpdate()
     {
-        if (_texBytes.Count > 2)
+        lock (_texBytes)
         {
-            _texBytes.Clear();
+            if (_texBytes.Count > 2)
+            {
+                _texBytes.Clear();
+            }
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -18,8 +19,12 @@ public static class Program
             Environment.Exit(2);
         }
         Player.Run(scene + ".prefs", scene == "server" ? ServerScene.Build : (Action)(() => ClientScene.Build(args.Length > 1 ? args[1] : null)), Console.In);
-        Environment.Exit(0);
+        Console.Out.Flush();
+        _exit(0); // Environment.Exit can hang under Mono while a server thread prints
     }
+
+    [DllImport("libc")]
+    static extern void _exit(int status);
 
     /// <summary>A new object with the component, under the parent where one is given.</summary>
     public static T New<T>(string name, Component parent = null) where T : Component, new()

@@ -51,7 +51,7 @@ public class ClientTests
         var screens = Screens("screen; select ResolutionDropdown 2; screen; quit");
         Assert.Contains("ResolutionDropdown: dropdown [1280x720, 1920x1080, 640x480] choice 0", screens[1]);
         Assert.Contains("ResolutionDropdown: dropdown [1280x720, 1920x1080, 640x480] choice 2", screens[2]);
-        Assert.Contains("texture Back Camera 480x640", screens[2]);
+        Assert.Contains("texture Back Camera 640x480", screens[2]);
         Assert.Contains("SmartCam_res\t640x480", _app.Prefs("client"));
     }
 
@@ -67,9 +67,14 @@ public class ClientTests
         var screen = Screens("wait 0.2; screen; quit")[1];
         Assert.Contains("IpInput: input \"127.0.0.1\"", screen);
         Assert.Contains("PortInput: input \"27500\"", screen);
-        Assert.Contains("texture Front Camera 480x640 at 60 fps", screen);
+        Assert.Contains("texture Front Camera 640x480 at 60 fps", screen);
         Assert.Contains("ResolutionDropdown: dropdown [1280x720, 640x480] choice 1", screen);
         Assert.Contains("FrameRateDropdown: dropdown [15, 25, 30, 60] choice 3", screen);
+
+        File.WriteAllText(Path.Combine(_app.Folder, "client.prefs"), prefs.Replace("cam\t1", "cam\t5")); // a camera that is gone
+        screen = Screens("wait 0.2; screen; quit")[1];
+        Assert.Contains("texture Back Camera 640x480 at 60 fps", screen);
+        Assert.Contains("ResolutionDropdown: dropdown [1280x720, 1920x1080, 640x480] choice 2", screen);
     }
 
     [Fact]

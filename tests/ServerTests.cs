@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -49,7 +50,14 @@ public class ServerTests
     [Fact]
     public void ASavedPortIsListenedOnNowAndAfterARestart()
     {
-        _app.Start("server", "click MenuButton; type PortInput 27123; click PortSave; wait 1.5; quit");
+        _app.Start("server", "click MenuButton; wait 1.5; click PortSave; wait 1.5; type PortInput 27123; click PortSave; wait 1.5; quit");
+        for (int save = 0; save < 2; save++) // each save comes while senders' frames are still on their way
+        {
+            var senders = Enumerable.Range(0, 20).Select(i => new TcpClient("127.0.0.1", 27000)).Prepend(App.Connect(27000)).ToList();
+            senders[0].ReceiveTimeout = 5000;
+            senders[0].GetStream().ReadByte(); // ends when the save restarts the listener
+            senders.ForEach(sender => sender.Close());
+        }
         App.Connect(27123).Close();
         _app.Output();
         Assert.Contains("PM_SMARTCAM_PORT\t27123", _app.Prefs("server"));
