@@ -250,8 +250,8 @@ public class Client : MonoBehaviour
 
     private byte[] CreateDataPacket(byte[] data)
     {
-        byte[] startByte = { (byte)2 };
-        byte[] endByte = { (byte)4 };
+        byte[] startByte = { 2 };
+        byte[] endByte = { 4 };
         byte[] dataByte = System.Text.Encoding.UTF8.GetBytes(Convert.ToString(data.Length));
         MemoryStream mStream = new MemoryStream();
         mStream.Write(startByte, 0, startByte.Length);

@@ -17,7 +17,7 @@ public class TcpSender : MonoBehaviour
     public static TcpSender Instance;
     public TMP_Text LogText;
     public TMP_Text BufferSizeText;
-    private LightBuzz.Jpeg.JpegEncoder _encoder = new JpegEncoder();
+    private JpegEncoder _encoder = new JpegEncoder();
     private bool _isConnected;
     private bool _serverIsRdy;
     private bool _optionsOn;
