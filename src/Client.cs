@@ -124,9 +124,8 @@ public class Client : MonoBehaviour
 
     public void ChangeResolution(string res)
     {
-        var dropdownOptions = _resDropDown.options;
         int i = 0;
-        foreach (var option in dropdownOptions)
+        foreach (var option in _resDropDown.options)
         {
             if (option.text == res)
             {
@@ -143,8 +142,7 @@ public class Client : MonoBehaviour
 
     private void ResetResolutions()
     {
-        var dropDown = _resDropDown;
-        dropDown.options.Clear();
+        _resDropDown.options.Clear();
         List<Vector2Int> remainingResolutions = new List<Vector2Int>();
         var cam = _devices.Count > _curCam ? _devices[_curCam] : _devices[0];
         foreach (var res in cam.availableResolutions)
@@ -160,14 +158,14 @@ public class Client : MonoBehaviour
         {
             if (remainingResolutions.Contains(res))
             {
-                dropDown.options.Add(new TMP_Dropdown.OptionData(res.x + "x" + res.y));
+                _resDropDown.options.Add(new TMP_Dropdown.OptionData(res.x + "x" + res.y));
                 remainingResolutions.Remove(res);
             }
         }
 
         foreach (var res in remainingResolutions)
         {
-            dropDown.options.Add(new TMP_Dropdown.OptionData(res.x + "x" + res.y));
+            _resDropDown.options.Add(new TMP_Dropdown.OptionData(res.x + "x" + res.y));
         }
     }
 

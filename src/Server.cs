@@ -52,10 +52,9 @@ public class Server : MonoBehaviour
 
     public void StartListener()
     {
-        ThreadStart ts = new ThreadStart(StartStream);
         _thread?.Abort();
         _thread?.Join();
-        _thread = new Thread(ts);
+        _thread = new Thread(StartStream);
         _thread.Start();
     }
     
