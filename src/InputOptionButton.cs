@@ -49,12 +49,12 @@ public class InputOptionButton : MonoBehaviour
   public void SaveInput()
   {
       Server server = FindObjectOfType<Server>();
-      TMP_InputField txtMesh =
+      TMP_InputField inputField =
           transform.GetComponentInChildren<TMP_InputField>();
       switch (Type)
       {
           case InputType.Port:
-              server.Port = int.Parse(txtMesh.text);
+              server.Port = int.Parse(inputField.text);
               PlayerPrefs.SetInt("PM_SMARTCAM_PORT", server.Port);
               break;
       }
